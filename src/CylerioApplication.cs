@@ -567,9 +567,10 @@ namespace Cylerio.Support
 
                     lock (viewState)
                     {
-                        FileStream fs = new FileStream(LocalPath + @"\state.txt", FileMode.Create, FileAccess.Write, FileShare.None);
-                        ViewState.Serialize(fs, viewState);
-                        fs.Close();
+                        using (FileStream fs = new FileStream(LocalPath + @"\state.txt", FileMode.Create, FileAccess.Write, FileShare.None))
+                        {
+                            ViewState.Serialize(fs, viewState);
+                        }
                     }
                 }
             }
@@ -580,7 +581,10 @@ namespace Cylerio.Support
             if (viewState != null)
             {
                 WriteLog("Queued background state save. Time: " + DateTime.Now);
-                saveState.Enqueue(DateTime.Now.ToString());
+                lock (saveState)
+                {
+                    saveState.Enqueue(DateTime.Now.ToString());
+                }
                 BackgroundWorker bw = new BackgroundWorker();
                 bw.DoWork += (d, e) =>
                     {
@@ -634,9 +638,12 @@ namespace Cylerio.Support
                 LoadState();
             }
 
-            if (viewState.State.ContainsKey(key))
+            lock (viewState)
             {
-                return viewState.State[key];
+                if (viewState.State.ContainsKey(key))
+                {
+                    return viewState.State[key];
+                }
             }
             SetState(key, defaultValue);
             return defaultValue;
@@ -646,7 +653,7 @@ namespace Cylerio.Support
         /// Sets a value in the view state for the given key.
         /// </summary>
         /// <param name="key">The key.</param>
-        /// <param name="value">The value.</param>
+        /// <param name="value">The value: a string, a primitive or a date, which a view state reads back.</param>
         public void SetState(string key, object value)
         {
             if (viewState == null)
@@ -654,13 +661,16 @@ namespace Cylerio.Support
                 LoadState();
             }
 
-            if (viewState.State.ContainsKey(key))
+            lock (viewState)
             {
-                viewState.State[key] = value;
-            }
-            else
-            {
-                viewState.State.Add(key, value);
+                if (viewState.State.ContainsKey(key))
+                {
+                    viewState.State[key] = value;
+                }
+                else
+                {
+                    viewState.State.Add(key, value);
+                }
             }
 
             SaveState();

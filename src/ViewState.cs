@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Serialization.Formatters;
 using System.IO.Compression;
@@ -79,6 +80,7 @@ namespace Cylerio.Support
             ViewState state = new ViewState();
             BinaryFormatter bf = new BinaryFormatter();
             bf.AssemblyFormat = FormatterAssemblyStyle.Simple;
+            bf.Binder = new SDataBinder();
             SData sd = (SData)bf.Deserialize(ds);
             ds.Close();
             int i = 0;
@@ -88,6 +90,25 @@ namespace Cylerio.Support
                 i++;
             }
             return state;
+        }
+
+        /// <summary>
+        /// Lets a view state stream build no type but SData. Strings, primitives and dates in it are read without
+        /// a type name, so a value of any other type is refused.
+        /// </summary>
+        private class SDataBinder : SerializationBinder
+        {
+            /// <summary>
+            /// Gives SData for its own name and throws a SerializationException for any other type.
+            /// </summary>
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName == typeof(SData).FullName)
+                {
+                    return typeof(SData);
+                }
+                throw new SerializationException("A view state cannot hold " + typeName + ".");
+            }
         }
     }
 }

@@ -29,11 +29,15 @@ namespace Cylerio.Support.Tests
 
         protected static bool WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            for (int i = 0; i < 100; i++)
             {
+                if (condition())
+                {
+                    return true;
+                }
                 Thread.Sleep(100);
             }
-            return condition();
+            return false;
         }
 
         public virtual void Dispose()

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
+using System.Threading;
 using Xunit;
 
 namespace Cylerio.Support.Tests
@@ -12,13 +14,27 @@ namespace Cylerio.Support.Tests
             CylerioApplication app = NewApp();
             DateTime when = new DateTime(2026, 12, 1, 8, 30, 0);
             app.SetState("Answer", 42);
+            // As the background activation check does, another thread sets state at the same time.
+            Thread checker = new Thread(() => SetKeys(app, "Other"));
+            checker.Start();
+            SetKeys(app, "Key");
+            checker.Join();
             app.SetState("When", when);
             Assert.True(WaitFor(() => Saved(app.LocalPath + @"\state.txt", "When")));
 
             CylerioApplication next = NewApp(app.Product);
             Assert.Equal(42, next.GetState("Answer", 0));
+            for (int i = 0; i < 2000; i++)
+            {
+                Assert.Equal(i, next.GetState("Key" + i, -1));
+                Assert.Equal(i, next.GetState("Other" + i, -1));
+            }
             Assert.Equal(when, next.GetState("When", DateTime.MinValue));
             Assert.Equal("none", next.GetState("Missing", "none"));
+
+            MemoryStream other = new MemoryStream();
+            ViewState.Serialize(other, new ViewState { State = { { "Version", new Version(1, 0) } } });
+            Assert.Throws<SerializationException>(() => ViewState.Deserialize(new MemoryStream(other.ToArray())));
         }
 
         [Fact]
@@ -45,14 +61,24 @@ namespace Cylerio.Support.Tests
             Assert.Equal(0, app.TrialRunsRemaining);
         }
 
+        private static void SetKeys(CylerioApplication app, string prefix)
+        {
+            for (int i = 0; i < 2000; i++)
+            {
+                app.SetState(prefix + i, i);
+            }
+        }
+
         private static bool Saved(string file, string key)
         {
             try
             {
-                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+                // Open the file only once saving has rested: a save cannot open it while it is open here.
+                if (!File.Exists(file) || DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < TimeSpan.FromSeconds(1))
                 {
-                    return ViewState.Deserialize(fs).State.ContainsKey(key);
+                    return false;
                 }
+                return ViewState.Deserialize(new MemoryStream(File.ReadAllBytes(file))).State.ContainsKey(key);
             }
             catch (Exception)
             {

@@ -8,6 +8,8 @@ namespace Cylerio.Support.Tests
 {
     public class ApplicationTests : AppTest
     {
+        private const int KeysPerThread = 2000;
+
         [Fact]
         public void StateIsKeptBetweenRuns()
         {
@@ -24,7 +26,7 @@ namespace Cylerio.Support.Tests
 
             CylerioApplication next = NewApp(app.Product);
             Assert.Equal(42, next.GetState("Answer", 0));
-            for (int i = 0; i < 2000; i++)
+            for (int i = 0; i < KeysPerThread; i++)
             {
                 Assert.Equal(i, next.GetState("Key" + i, -1));
                 Assert.Equal(i, next.GetState("Other" + i, -1));
@@ -63,7 +65,7 @@ namespace Cylerio.Support.Tests
 
         private static void SetKeys(CylerioApplication app, string prefix)
         {
-            for (int i = 0; i < 2000; i++)
+            for (int i = 0; i < KeysPerThread; i++)
             {
                 app.SetState(prefix + i, i);
             }

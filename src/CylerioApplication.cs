@@ -538,7 +538,7 @@ namespace Cylerio.Support
         /// <param name="message">The message for the log entry.</param>
         public void WriteLog(string message)
         {
-            if (this != null && logWriter != null && logWriter.BaseStream.CanWrite)
+            if (logWriter != null && logWriter.BaseStream.CanWrite)
             {
                 logWriter.WriteLine(DateTime.Now.ToLongTimeString() + ": " + message);
             }
